@@ -236,8 +236,8 @@ namespace BepInEx.Configuration
             {
                 if (line.StartsWith('[') && line.EndsWith(']'))
                     section = line[1..^1].Trim();
-                else if (!line.StartsWith('#') && line.Contains('='))
-                    values[new ConfigDefinition(section, line[..line.IndexOf('=')].Trim())] = line[(line.IndexOf('=') + 1)..].Trim();
+                else if (!line.StartsWith('#') && line.Split('=', 2) is [var key, var value])
+                    values[new ConfigDefinition(section, key.Trim())] = value.Trim();
             }
             return values;
         }

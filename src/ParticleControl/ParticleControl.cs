@@ -322,16 +322,16 @@ namespace ParticleControl
             }
 
         }
-        private void LiveFreeze(ZNetScene __instance)
+        private void LiveFreeze(ZNetScene zNetScene)
         {
 
-            if (__instance == null)
+            if (zNetScene == null)
             {
                 UnityEngine.Debug.Log("Znetscene not found");
                 return;
             }
 
-            GameObject gameObject = __instance.GetPrefab("vfx_Freezing");
+            GameObject gameObject = zNetScene.GetPrefab("vfx_Freezing");
 
             if (gameObject == null)
             {
@@ -366,16 +366,16 @@ namespace ParticleControl
             }
 
         }
-        private void LiveCold(ZNetScene __instance)
+        private void LiveCold(ZNetScene zNetScene)
         {
 
 
-            if (__instance == null)
+            if (zNetScene == null)
             {
                 return;
             }
 
-            GameObject gameObject = __instance.GetPrefab("vfx_Cold");
+            GameObject gameObject = zNetScene.GetPrefab("vfx_Cold");
 
             if (gameObject == null)
             {
@@ -409,7 +409,7 @@ namespace ParticleControl
 
         }
 
-        private void LiveWet(ZNetScene __instance)
+        private void LiveWet(ZNetScene zNetScene)
         {
 
 
@@ -417,12 +417,12 @@ namespace ParticleControl
 
 
 
-            if (__instance == null)
+            if (zNetScene == null)
             {
                 return;
             }
 
-            GameObject gameObject = __instance.GetPrefab("vfx_Wet");
+            GameObject gameObject = zNetScene.GetPrefab("vfx_Wet");
 
             if (gameObject == null)
             {
@@ -449,17 +449,17 @@ namespace ParticleControl
 
         }
 
-        private void LiveBurning(ZNetScene __instance)
+        private void LiveBurning(ZNetScene zNetScene)
         {
 
 
 
-            if (__instance == null)
+            if (zNetScene == null)
             {
                 return;
             }
 
-            GameObject gameObject = __instance.GetPrefab("vfx_Burning");
+            GameObject gameObject = zNetScene.GetPrefab("vfx_Burning");
 
             if (gameObject == null)
             {
@@ -482,15 +482,15 @@ namespace ParticleControl
 
         }
 
-        private void LivePoison(ZNetScene __instance)
+        private void LivePoison(ZNetScene zNetScene)
         {
 
-            if (__instance == null)
+            if (zNetScene == null)
             {
                 return;
             }
 
-            GameObject gameObject = __instance.GetPrefab("vfx_Poison");
+            GameObject gameObject = zNetScene.GetPrefab("vfx_Poison");
 
             if (gameObject == null)
             {
@@ -512,14 +512,14 @@ namespace ParticleControl
             }
 
         }
-        private void LiveTar(ZNetScene __instance)
+        private void LiveTar(ZNetScene zNetScene)
         {
-            if (__instance == null)
+            if (zNetScene == null)
             {
                 return;
             }
 
-            GameObject gameObject = __instance.GetPrefab("vfx_Tared");
+            GameObject gameObject = zNetScene.GetPrefab("vfx_Tared");
 
             if (gameObject == null)
             {

@@ -466,16 +466,16 @@ namespace ParticleControl
                 return;
             }
 
-            Transform[] elementSystems = gameObject.GetComponentsInChildren<Transform>();
-            if (elementSystems == null)
+            Transform[] transforms = gameObject.GetComponentsInChildren<Transform>();
+            if (transforms == null)
                 return;
 
-            foreach (Transform ps in elementSystems)
+            foreach (Transform child in transforms)
             {
 
-                if (ps.name.Contains("flames (1)"))
+                if (child.name.Contains("flames (1)"))
                 {
-                    ps.localScale = flameScale.Value;
+                    child.localScale = flameScale.Value;
                 }
 
             }
@@ -497,16 +497,16 @@ namespace ParticleControl
                 return;
             }
 
-            Transform[] elementSystems = gameObject.GetComponentsInChildren<Transform>();
-            if (elementSystems == null)
+            Transform[] transforms = gameObject.GetComponentsInChildren<Transform>();
+            if (transforms == null)
                 return;
 
-            foreach (Transform ps in elementSystems)
+            foreach (Transform child in transforms)
             {
 
-                if (ps.name.Contains("smoke_world"))
+                if (child.name.Contains("smoke_world"))
                 {
-                    ps.localScale = poisonScale.Value;
+                    child.localScale = poisonScale.Value;
                 }
 
             }
@@ -526,30 +526,30 @@ namespace ParticleControl
                 return;
             }
 
-            Transform[] elementSystems = gameObject.GetComponentsInChildren<Transform>();
-            if (elementSystems == null)
+            Transform[] transforms = gameObject.GetComponentsInChildren<Transform>();
+            if (transforms == null)
                 return;
 
-            foreach (Transform ps in elementSystems)
+            foreach (Transform child in transforms)
             {
 
-                if (ps.name.Contains("tardrop"))
+                if (child.name.Contains("tardrop"))
                 {
-                    ps.localScale = taredScale.Value;
+                    child.localScale = taredScale.Value;
                 }
-                if (ps.name.Contains("splush"))
+                if (child.name.Contains("splush"))
                 {
-                    ps.localScale = taredScale.Value;
+                    child.localScale = taredScale.Value;
 
                 }
-                if (ps.name.Contains("flow"))
+                if (child.name.Contains("flow"))
                 {
-                    ps.localScale = taredScale.Value;
+                    child.localScale = taredScale.Value;
 
                 }
-                if (ps.name.Contains("blob_splat"))
+                if (child.name.Contains("blob_splat"))
                 {
-                    ps.localScale = taredScale.Value;
+                    child.localScale = taredScale.Value;
 
                 }
 

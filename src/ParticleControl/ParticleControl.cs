@@ -159,8 +159,7 @@ namespace ParticleControl
             poisonScale.SettingChanged += (sender, args) => { LivePoison(ZNetScene.instance); };
             taredScale.SettingChanged += (sender, args) => { LiveTar(ZNetScene.instance); };
 
-            Assembly assembly = Assembly.GetExecutingAssembly();
-            _harmony.PatchAll(assembly);
+            _harmony.PatchAll(Assembly.GetExecutingAssembly());
             SetupWatcher();
 
         }
